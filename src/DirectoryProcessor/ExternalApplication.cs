@@ -109,9 +109,6 @@ namespace DirectoryProcessor
         public string run(T f)
         {
             string returnValue = null;
-            // CaptureError is forced on for every run, so a value set by the caller has no effect
-            // here.
-            CaptureError = true;
             if (GenerateArgument!=null)
             {
                 // UseShellExecute must be false for output redirection to work.

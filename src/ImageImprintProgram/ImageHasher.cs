@@ -233,8 +233,7 @@ namespace ImageImprintProgram
 
             if (this.HashAlgorithm != null)
             {
-                // The third argument is always true here.
-                result = GenericImageImprint.imageHash(info, this.HashAlgorithm, true);
+                result = GenericImageImprint.imageHash(info, this.HashAlgorithm, this.VerifyImage);
             }
 
             return result;

@@ -195,11 +195,9 @@ namespace ImageImprintProgram
                         imageHasher.OutputDirectory = writeOutDirectory;
 
                         bool usingJpegHash = false;
-                        // This scan compares the raw arguments without lowercasing, so "-J" is not
-                        // seen and the JPEG hash action can then be added twice.
                         foreach (string s in args)
                         {
-                            if (s == commandOptionJpegHash)
+                            if (s.ToLower().Trim() == commandOptionJpegHash)
                             {
                                 usingJpegHash = true;
                             }
