@@ -92,8 +92,9 @@ namespace ImageImprint.Tests
             string withComment = Write("b.jpg", WithSegment(bytes, 0xFE, new byte[] { 1, 2, 3 }));
             string withApp = Write("c.jpg", WithSegment(bytes, 0xE5, new byte[] { 4, 5 }));
             string text = WriteText("d.txt", "not a jpeg");
-            int sos = Enumerable.Range(0, bytes.Length).First(i => bytes[i] == 0xFF && bytes[i + 1] == 0xDA);
-            string truncated = Write("e.jpg", bytes.Take(sos).ToArray());
+            byte[] scan;
+            HeaderSegments(bytes, out scan);
+            string truncated = Write("e.jpg", bytes.Take(bytes.Length - scan.Length).ToArray());
             string joined = Write("f.jpg", bytes.Concat(File.ReadAllBytes(WriteJpeg("other/g.jpg", 2))).ToArray());
 
             string output = Run("-nr", "-f", "-j");
@@ -169,7 +170,7 @@ namespace ImageImprint.Tests
         {
             string file = WriteText("in/a.txt", "a");
             string log = PathOf("log.csv");
-            string command = "stty cols 120; mono \"" + Exe + "\" -np -d \"" + PathOf("in/") + "\" -s \"" + log + "\" -f";
+            string command = "stty cols 120; mono '" + Exe + "' -np -d '" + PathOf("in/") + "' -s '" + log + "' -f";
 
             string console = Start("script", Dir, "-qec", command, "/dev/null");
             Start("script", Dir, "-qec", command, "/dev/null");

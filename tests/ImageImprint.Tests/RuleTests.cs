@@ -67,7 +67,8 @@ namespace ImageImprint.Tests
             byte[] scan;
             List<byte[]> segments = HeaderSegments(jpeg, out scan);
             byte[] soi = { 0xFF, 0xD8 };
-            byte[] sof1 = Join(new[] { soi }.Concat(segments.Select(s => s[1] == 0xC0 ? new byte[] { 0xFF, 0xC1 }.Concat(s.Skip(2)).ToArray() : s)).Concat(new[] { scan }));
+            byte[] sof1 = (byte[])jpeg.Clone();
+            sof1[2 + segments.TakeWhile(s => s[1] != 0xC0).Sum(s => s.Length) + 1] = 0xC1;
 
             Assert.Equal("Error: Invalid Jpeg. Reason: Found a segment marker but no SOI marker.", JpegHash(Segment(0xFE, new byte[] { 1 }).Concat(jpeg).ToArray()));
             Assert.StartsWith("Error: Invalid Jpeg. Reason: Invalid Jpeg File: SOS befor SOF marker.", JpegHash(Join(new[] { soi }.Concat(segments.Where(s => s[1] != 0xC0)).Concat(new[] { scan }))));
