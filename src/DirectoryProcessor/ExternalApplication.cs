@@ -143,6 +143,7 @@ namespace DirectoryProcessor
                     // from stderr dropped.
                     r = r + " Error:" + errorData;
                 }
+                p.Close();
                 returnValue = r;
             }
             return returnValue;

@@ -45,30 +45,35 @@ namespace DirectoryProcessor
             // Error or invalid image
             if (isImage == true)
             {
-                // Get Properties
-                List<string> properties = ImageMetadata.getProperties(imageInfo, Properties);
-
-                // Remove all null strings
-                foreach (string str in properties)
+                try
                 {
-                    if (ret == null)
-                    {
-                        ret = new List<Object>();
-                    }
+                    // Get Properties; null when there are none to read
+                    List<string> properties = ImageMetadata.getProperties(imageInfo, Properties);
 
-                    // Can't take null into account
-                    if (str == null)
+                    // Remove all null strings
+                    foreach (string str in properties ?? new List<string>())
                     {
-                        ret.Add("");
-                    }
-                    else
-                    {
-                        ret.Add(str);
+                        if (ret == null)
+                        {
+                            ret = new List<Object>();
+                        }
+
+                        // Can't take null into account
+                        if (str == null)
+                        {
+                            ret.Add("");
+                        }
+                        else
+                        {
+                            ret.Add(str);
+                        }
                     }
                 }
-
-                // Cleanup Image
-                imageInfo.Dispose();
+                finally
+                {
+                    // Cleanup Image
+                    imageInfo.Dispose();
+                }
             }
 
             // Make sure all propteries are include

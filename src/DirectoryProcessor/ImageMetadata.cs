@@ -39,25 +39,34 @@ namespace DirectoryProcessor
 
         /// <summary>
         /// Returns null when the file can't be opened or decoded, since every exception is
-        /// swallowed; on a throw the stream and image stay open until collected.
+        /// swallowed; the stream and image are closed either way.
         /// </summary>
         public static List<string> getProperties(FileInfo file, int[] reqiredPropertiesIds, bool validateImageData)
         {
             List<string> properties = null;
             Image image = null;
+            FileStream stream = null;
             try
             {
-                FileStream stream = file.OpenRead();
+                stream = file.OpenRead();
                 // useEmbeddedColorManagement is false; validateImageData is passed straight
                 // through to Image.FromStream.
                 image = Image.FromStream(stream, false, validateImageData);
                 properties = getProperties(image, reqiredPropertiesIds);
-
-                image.Dispose();
-                stream.Close();
             }
             catch
             {
+            }
+            finally
+            {
+                if (image != null)
+                {
+                    image.Dispose();
+                }
+                if (stream != null)
+                {
+                    stream.Close();
+                }
             }
 
             return properties;

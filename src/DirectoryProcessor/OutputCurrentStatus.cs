@@ -77,8 +77,8 @@ namespace DirectoryProcessor
                 double secondsPerFile = elapsed.TotalSeconds / fileCount;
 
                 TimeSpan sinceLast  = now - last;
-                // Time since the previous status line, not divided by the files in between.
-                double secondsSinceLast = sinceLast.TotalSeconds;
+                // Time since the previous status line, divided by the outputs in between.
+                double secondsSinceLast = sinceLast.TotalSeconds / OutputCount;
 
                 output(start.ToString("T") + "  - " + now.ToString("T") +" - " + fileCount.ToString("").PadLeft(7, ' ') + " - SPF: " + secondsPerFile.ToString("F") + " - ISPF: " + secondsSinceLast.ToString("F"), false);
                 output(filename, true);

@@ -157,13 +157,12 @@ namespace DirectoryProcessor
             {
                 if (hasher != null)
                 {
-                    FileStream fs = info.OpenRead();
-                    byte[] hashBuffer = hasher.ComputeHash(fs);
-                    hash = System.BitConverter.ToString(hashBuffer);
-                    hash = hash.Replace("-", "");
-                    // The stream is closed only on success; if ComputeHash throws it is left for
-                    // the finaliser.
-                    fs.Close();
+                    using (FileStream fs = info.OpenRead())
+                    {
+                        byte[] hashBuffer = hasher.ComputeHash(fs);
+                        hash = System.BitConverter.ToString(hashBuffer);
+                        hash = hash.Replace("-", "");
+                    }
                 }
             }
             catch (Exception)

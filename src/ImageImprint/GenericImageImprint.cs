@@ -11,7 +11,10 @@ namespace ImageImprint
     {
         public static string imageHashMd5(FileInfo file)
         {
-            return imageHash(file, new MD5CryptoServiceProvider(),true);
+            using (HashAlgorithm md5 = new MD5CryptoServiceProvider())
+            {
+                return imageHash(file, md5, true);
+            }
         }
 
         /// <summary>
@@ -27,7 +30,10 @@ namespace ImageImprint
             Stream stream = ImageImprintHelpers.openReadStream(file);
             if (stream !=null)
             {
-                return imageHash(stream, hash, validateImageData);
+                using (stream)
+                {
+                    return imageHash(stream, hash, validateImageData);
+                }
             }
             return "Unable to load file.";
         }
@@ -51,6 +57,10 @@ namespace ImageImprint
             }
             catch (Exception)
             {
+                if (image != null)
+                {
+                    image.Dispose();
+                }
                 // Any failure to load or decode returns a message in place of a hash, so callers
                 // see text in that column rather than an exception.
                 return "Not a valid image file.";
@@ -91,6 +101,11 @@ namespace ImageImprint
             catch (System.Exception e)
             {
                 return "Error: " + e.Message;
+            }
+            finally
+            {
+                bitmap.Dispose();
+                image.Dispose();
             }
         }
     }

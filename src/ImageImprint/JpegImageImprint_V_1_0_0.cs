@@ -41,6 +41,7 @@ namespace ImageImprint
             
             if (hashOfFile == "" || memStream.Length <= 0)
             {
+                fileStream.Close();
                 return "Debug: No hash generated.";
             }
 
@@ -51,6 +52,7 @@ namespace ImageImprint
 
             if (hashOfFile != hashOfMem)
             {
+                fileStream.Close();
                 return "Debug: Fail - Hash rerun fail.";
             }
 
@@ -64,9 +66,11 @@ namespace ImageImprint
 
             if (imageHashOfMem != imageHashOfFile)
             {
+                fileStream.Close();
                 return "Debug: Fail - Image different.";
             }
 
+            fileStream.Close();
             return "Debug: Sucess";
         }
 
@@ -79,7 +83,10 @@ namespace ImageImprint
             Stream fileStream = ImageImprintHelpers.openReadStream(file);
             if (fileStream != null)
             {
-                return jpegImageHash(fileStream, new MD5CryptoServiceProvider(), null, false, false);
+                using (fileStream)
+                {
+                    return jpegImageHash(fileStream, new MD5CryptoServiceProvider(), null, false, false);
+                }
             }
             return "Unable to load file.";
         }
@@ -93,7 +100,10 @@ namespace ImageImprint
             Stream fileStream = ImageImprintHelpers.openReadStream(file);
             if (fileStream != null)
             {
-                return jpegImageHash(fileStream, new MD5CryptoServiceProvider(), null, false, true);
+                using (fileStream)
+                {
+                    return jpegImageHash(fileStream, new MD5CryptoServiceProvider(), null, false, true);
+                }
             }
             return "Unable to load file.";
         }
@@ -463,8 +473,9 @@ namespace ImageImprint
                     error += "Didn't find a vaild SOS segment.";
                 }
 
-                // A missing EOI is supplied so the output always ends with one.
-                if (wroteEoi == false)
+                // A missing EOI is supplied so the output always ends with one; SOS-only output
+                // has none.
+                if (wroteEoi == false && !useSosOnly)
                 {
                     writeSegmentToStream(streamOut, pictureEndMarker);
                 }
@@ -596,6 +607,7 @@ namespace ImageImprint
                         seekableStream.Write(buffer, 0, bytesRead);
                         bytesRead = streamIn.Read(buffer, 0, 4096);
                     }
+                    seekableStream.Seek(0, SeekOrigin.Begin);
 
                     long streamInLen = 0;
                     long seekableStreamLen = 0;

@@ -154,9 +154,9 @@ namespace ImageImprintProgram
                 {
                     if (useSosOnly)
                     {
-                        // The ".sos" extension keeps scan-only output apart from full image output
-                        // of the same file.
-                        outputPath = Path.ChangeExtension(outputPath, ".sos");
+                        // Adding ".sos" to the whole name keeps scan-only output apart from full
+                        // image output of the same file, and from files differing only in extension.
+                        outputPath = outputPath + ".sos";
                     }
                 }
 
@@ -188,30 +188,31 @@ namespace ImageImprintProgram
             // perform hash
             if (this.HashAlgorithm != null)
             {
-                // The input stream opened here is not closed in this method.
                 inputStream = ImageImprintHelpers.openReadStream(info);
                 if (inputStream != null)
                 {
                     // multiFrame is inverted into the callee's flag.
                     result = JpegImageImprint_V_1_0_0.jpegImageHash(inputStream, this.HashAlgorithm, outputStream, !this.multiFrame, useSosOnly);
-                    if (outputStream != null)
-                    {
-                        // cleanup
-                        try
-                        {
-                            long outputLength = outputStream.Length;
-                            outputStream.Close();
+                    inputStream.Close();
+                }
+            }
 
-                            // remove empty files on close
-                            if (outputLength == 0 && File.Exists(outputPath))
-                            {
-                                File.Delete(outputPath);
-                            }
-                        }
-                        catch
-                        {
-                        }
+            if (outputStream != null)
+            {
+                // cleanup
+                try
+                {
+                    long outputLength = outputStream.Length;
+                    outputStream.Close();
+
+                    // remove empty files on close
+                    if (outputLength == 0 && File.Exists(outputPath))
+                    {
+                        File.Delete(outputPath);
                     }
+                }
+                catch
+                {
                 }
             }
 

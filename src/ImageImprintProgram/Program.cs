@@ -153,7 +153,11 @@ namespace ImageImprintProgram
 
                         string logFile = args[index + 1];
                         // Append mode lets repeated runs add to one log, and FileShare.Read lets
-                        // others read it while the tool writes.
+                        // others read it while the tool writes. A later -s replaces an earlier one.
+                        if (fileStream != null)
+                        {
+                            fileStream.Close();
+                        }
                         fileStream = File.Open(logFile, FileMode.Append, FileAccess.Write, FileShare.Read);
                         dp.StandardOutput.StandardOutputStream = fileStream;
 

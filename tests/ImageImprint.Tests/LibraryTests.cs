@@ -8,7 +8,7 @@ using Xunit;
 namespace ImageImprint.Tests
 {
     /// <summary>
-    /// The DirectoryProcessor jobs, called as another program calls them.
+    /// The libraries' jobs, called as another program calls them.
     /// </summary>
     public class LibraryTests : TestFolder
     {
@@ -82,6 +82,19 @@ namespace ImageImprint.Tests
 
             Assert.Equal(new object[] { "TestCam", "Model X1" }, extract.getMetadata(new FileInfo(jpeg)));
             Assert.Equal(new object[] { "Not Image.", "Not Image." }, extract.getMetadata(new FileInfo(text)));
+            Assert.Null(new ExtractImageMetadata(new int[0]).getMetadata(new FileInfo(jpeg)));
+        }
+
+        [Fact]
+        public void Md5HashesOfAFileMatchTheProgramsAndLeaveItClosed()
+        {
+            string jpeg = WriteJpeg("a.jpg");
+            FileInfo info = new FileInfo(jpeg);
+
+            string[] hashes = { JpegImageImprint_V_1_0_0.jpegImageHashMd5(info), JpegImageImprint_V_1_0_0.jpegSosImageHashMd5(info), GenericImageImprint.imageHashMd5(info) };
+            File.OpenWrite(jpeg).Close();
+
+            Assert.Equal(Fields(Run("-j", "-sos", "-i"), jpeg), hashes);
         }
 
         [Fact]

@@ -153,11 +153,12 @@ namespace ImageImprint.Tests
             string input = PathOf("in/");
             string jpeg = WriteJpeg("in/sub/a.jpg");
             string text = WriteText("in/b.txt", "text");
+            WriteText("in/sub/a.xmp", "sidecar");
             string output = PathOf("out/");
 
             string run = Run("-d", input, "-w", output, "-sos");
             string written = Path.Combine(output, "sub", "a.jpg");
-            Assert.True(File.Exists(Path.Combine(output, "sub", "a.sos")));
+            Assert.True(File.Exists(Path.Combine(output, "sub", "a.jpg.sos")));
             Assert.Equal(new[] { "sub" }, Directory.GetFileSystemEntries(output).Select(Path.GetFileName));
             Assert.Equal(Fields(run, jpeg)[0], Fields(Run("-file", written, "-f"), written)[0]);
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
+using System.Text;
 using DirectoryProcessor;
 using Xunit;
 
@@ -58,6 +59,8 @@ namespace ImageImprint.Tests
             Assert.Matches("^[0-9A-F]{32}$", hash);
             Assert.Equal(hash, JpegHash(oneSegmentEach));
             Assert.Equal(hash, JpegHash(Join(reordered)));
+            Stream unseekable = new CryptoStream(new MemoryStream(Encoding.ASCII.GetBytes(Convert.ToBase64String(jpeg))), new FromBase64Transform(), CryptoStreamMode.Read);
+            Assert.Equal(hash, JpegImageImprint_V_1_0_0.jpegImageHash(unseekable, MD5.Create(), null, false, false));
         }
 
         [Fact]
