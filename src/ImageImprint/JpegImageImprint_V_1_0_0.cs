@@ -57,6 +57,7 @@ namespace ImageImprint
             }
 
             string imageHashOfFile = GenericImageImprint.imageHash(fileStream, md5Provider, false);
+            fileStream.Close();
 
             memStream.Seek(0, SeekOrigin.Begin);
 
@@ -66,11 +67,9 @@ namespace ImageImprint
 
             if (imageHashOfMem != imageHashOfFile)
             {
-                fileStream.Close();
                 return "Debug: Fail - Image different.";
             }
 
-            fileStream.Close();
             return "Debug: Sucess";
         }
 
