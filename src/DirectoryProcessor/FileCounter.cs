@@ -21,9 +21,9 @@ namespace DirectoryProcessor
             get
             {
                 fileCountMutex.WaitOne();
-                long wwg = fileCount;
+                long count = fileCount;
                 fileCountMutex.ReleaseMutex();
-                return wwg;
+                return count;
             }
             private set
             {
@@ -38,9 +38,9 @@ namespace DirectoryProcessor
             get
             {
                 directoryCountMutex.WaitOne();
-                long wwg = directoryCount;
+                long count = directoryCount;
                 directoryCountMutex.ReleaseMutex();
-                return wwg;
+                return count;
             }
             private set
             {
