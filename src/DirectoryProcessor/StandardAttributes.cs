@@ -12,14 +12,12 @@ namespace DirectoryProcessor
     {
         public static string fullPath(FileSystemInfo info)
         {
-            string v = info.FullName;
-            return v;
+            return info.FullName;
         }
 
         public static string filename(FileSystemInfo info)
         {
-            string v = info.Name;
-            return v;
+            return info.Name;
         }
 
 
@@ -71,74 +69,62 @@ namespace DirectoryProcessor
         /// </summary>
         public static string immediateDirectory(FileSystemInfo info)
         {
-            string v = Directory.GetParent(info.FullName).Name;
-            return v;
+            return Directory.GetParent(info.FullName).Name;
         }
 
         public static string extension(FileSystemInfo info)
         {
-            string v = info.Extension;
-            return v;
+            return info.Extension;
         }
 
         public static string sizeAsString(FileInfo info)
         {
-            string v = info.Length.ToString();
-            return v;
+            return info.Length.ToString();
         }
 
         public static long size(FileInfo info)
         {
-            long v = info.Length;
-            return v;
+            return info.Length;
         }
 
         public static string creationTimeUtcAsString(FileSystemInfo info)
         {
-            string v = info.CreationTimeUtc.ToString();
-            return v;
+            return info.CreationTimeUtc.ToString();
         }
 
         public static DateTime creationTimeUtc(FileSystemInfo info)
         {
-            DateTime v = info.CreationTimeUtc;
-            return v;
+            return info.CreationTimeUtc;
         }
 
         public static string creationTimeAsString(FileSystemInfo info)
         {
-            string v = info.CreationTime.ToString();
-            return v;
+            return info.CreationTime.ToString();
         }
 
         public static DateTime creationTime(FileSystemInfo info)
         {
-            DateTime v = info.CreationTime;
-            return v;
+            return info.CreationTime;
         }
 
         public static string lastWriteTimeUtcAsString(FileSystemInfo info)
         {
-            string v = info.LastWriteTimeUtc.ToString();
-            return v;
+            return info.LastWriteTimeUtc.ToString();
         }
 
         public static DateTime lastWriteTimeUtc(FileSystemInfo info)
         {
-            DateTime v = info.LastWriteTimeUtc;
-            return v;
+            return info.LastWriteTimeUtc;
         }
 
         public static string lastWriteTimeAsString(FileSystemInfo info)
         {
-            string v = info.LastWriteTime.ToString();
-            return v;
+            return info.LastWriteTime.ToString();
         }
 
         public static DateTime lastWriteTime(FileSystemInfo info)
         {
-            DateTime v = info.LastWriteTime;
-            return v;
+            return info.LastWriteTime;
         }
 
         public static string md5(FileInfo info)

@@ -221,11 +221,7 @@ namespace ImageImprintProgram
 
         public string debugJpegImageHash(FileInfo info)
         {
-            string result = "";
-
-            result = JpegImageImprint_V_1_0_0.debugMinimalJpeg(info);
-
-            return result;
+            return JpegImageImprint_V_1_0_0.debugMinimalJpeg(info);
         }
 
         public string imageHash(FileInfo info)
