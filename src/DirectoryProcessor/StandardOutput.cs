@@ -26,7 +26,7 @@ namespace DirectoryProcessor
         private bool outputUnwrapLists = defaultOutputUnwrapLists;
         public bool OutputUnwrapLists { get { return outputUnwrapLists; } set { outputUnwrapLists = value; } }
 
-        private bool skipOutputNonStringObjects = false;
+        private bool skipOutputNonStringObjects = DefaultSkipOutputNonStringObjects;
         public bool SkipOutputNonStringObjects { get { return skipOutputNonStringObjects; } set { skipOutputNonStringObjects = value; } }
 
         private EncapsulationMethod encapsulation = DefaultEncapsulation;

@@ -135,7 +135,7 @@ namespace ImageImprint
                         if (streamOut.Length > 0)
                         {
                             // ComputeHash reads from the current position to the end.
-                            streamOut.Seek(0, 0);
+                            streamOut.Seek(0, SeekOrigin.Begin);
 
                             byte[] hashValue = hash.ComputeHash(streamOut);
                             hashResult = BitConverter.ToString(hashValue);
@@ -600,11 +600,11 @@ namespace ImageImprint
                     byte[] buffer = new byte[4096];
                     int bytesRead = 0;
 
-                    bytesRead = streamIn.Read(buffer, 0, 4096);
+                    bytesRead = streamIn.Read(buffer, 0, buffer.Length);
                     while (bytesRead > 0)
                     {
                         seekableStream.Write(buffer, 0, bytesRead);
-                        bytesRead = streamIn.Read(buffer, 0, 4096);
+                        bytesRead = streamIn.Read(buffer, 0, buffer.Length);
                     }
                     seekableStream.Seek(0, SeekOrigin.Begin);
 

@@ -410,7 +410,7 @@ namespace ImageImprintProgram
                 // An argument longer than 19 characters pushes the first line past the column;
                 // e.g. a 25-character argument starts the count at 26.
                 int currentLineLength = (argument.Length + 1 > 20 ? argument.Length + 1 : 20);
-                Console.Write(argument.PadRight(19) + (char)0x20);
+                Console.Write(argument.PadRight(19) + ' ');
                 foreach (string s in words)
                 {
                     if (currentLineLength + s.Length + 1 >= bufferWidth)
